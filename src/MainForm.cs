@@ -224,9 +224,9 @@ namespace EvraTro
                     }
                     AppendDetail("✓ " + preMarkerMsg);
 
-                    // MainModule can be null; the executable path is needed to register the
+                    // The path can be empty; the executable path is needed to register the
                     // service.
-                    var exePath = Process.GetCurrentProcess().MainModule?.FileName;
+                    var exePath = Application.ExecutablePath;
                     if (string.IsNullOrWhiteSpace(exePath))
                     {
                         AppendDetail("✗ Unable to get program path; cannot verify service.");
@@ -575,7 +575,7 @@ namespace EvraTro
                         : "BIOS_COUNT=1: single BIOS mode (flash.rom)");
 
                     BumpStep("Checking BIOS flash files…");
-                    if (!BiosFlasher.CheckBiosFiles(_biosMode, out var flashNote))
+                    if (!BiosUpdateConfig.CheckRomFilesExist(_biosMode, out var flashNote))
                     {
                         AppendDetail(flashNote);
                         AppendDetail(_biosMode == BiosCountMode.Dual
@@ -646,7 +646,7 @@ namespace EvraTro
                     // The order here is service, leftover cleanup, pending marker, dual state,
                     // then the Safe Mode boot setting. Each step that fails ends the run before
                     // the reboot.
-                    var exePath = Process.GetCurrentProcess().MainModule?.FileName;
+                    var exePath = Application.ExecutablePath;
                     if (string.IsNullOrWhiteSpace(exePath))
                     {
                         AppendDetail("✗ Unable to get program path; cannot install service.");
