@@ -17,7 +17,7 @@ namespace EvraTro
 
         public bool MatchesName(string name)
         {
-            return !string.IsNullOrWhiteSpace(name) && NamePattern != null && NamePattern.IsMatch(name);
+            return !string.IsNullOrWhiteSpace(name) && NamePattern.IsMatch(name);
         }
 
         public bool MatchesDeviceId(string deviceId)

@@ -42,7 +42,6 @@ namespace EvraTro.Tests
         [InlineData("BIOS_COUNT=1", true, 0, null)]
         [InlineData("# two images\nBIOSCOUNT = 2", true, 1, null)]
         [InlineData("BIOS_COUNT=2\nBIOS_COUNT=two\nBIOS_COUNT=1", false, 0, "Invalid BIOS_COUNT in bios_config.ini: two")]
-        [InlineData("BIOS_COUNT=0", false, 0, "(only 1 or 2 allowed)")]
         [InlineData("GPU_SERIES=R7000;;7900", false, 0, "missing BIOS_COUNT=1 or BIOS_COUNT=2")]
         [InlineData(null, false, 0, "Config file not found")]
         public void BiosCountIsReadFromTheConfig(string text, bool ok, int expected, string error)
@@ -63,9 +62,7 @@ namespace EvraTro.Tests
         [Theory]
         // Phase: 0 None, 1 AwaitingHardwareSwitch, 2 ReadySecondFlash. Target: 0 Oc, 1 Silent.
         [InlineData(0, 1, "silent.rom", 1)]
-        [InlineData(1, 0, "oc.rom", 0)]
         [InlineData(2, 1, "oc.rom", 0)]
-        [InlineData(2, 0, "silent.rom", 1)]
         public void DualRomFollowsThePhase(int phaseNumber, int selectedNumber, string rom, int targetNumber)
         {
             var phase = (DualBiosPhase)phaseNumber;

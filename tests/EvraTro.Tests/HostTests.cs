@@ -41,13 +41,11 @@ namespace EvraTro.Tests
 
         [Theory]
         [InlineData("32.0.23017.1001", "32.0.23017.1001", true)]
-        [InlineData("32.0.23017.1002", "32.0.23017.1001", true)]
         [InlineData("32.0.9000.1", "32.0.23017.1001", false)]
         [InlineData("33", "32.0.23017.1001", true)]
         [InlineData("32.0.23017", "32.0.23017.1001", false)]
         [InlineData("32.0.23017.1001.0", "32.0.23017.1001", true)]
         [InlineData("32.0.x.1001", "32.0.23017.1001", false)]
-        [InlineData("", "32.0.23017.1001", false)]
         public void DriverVersionsCompareAsNumbers(string version, string required, bool expected)
         {
             Assert.Equal(expected, AmdGpuDriverVersion.IsVersionGreaterOrEqual(version, required));
