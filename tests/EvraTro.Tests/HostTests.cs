@@ -125,7 +125,7 @@ namespace EvraTro.Tests
             Assert.True(BiosFlasher.FlashBios("oc.rom", out result, out output, out verified, out matched));
             Assert.True(verified && matched, result);
 
-            File.WriteAllText(Path.Combine("BIOS", "amdvbflash.exe"), "#!/bin/sh\necho \"programmed $*\"\n");
+            File.WriteAllText(Path.Combine("BIOS", "amdvbflash.exe"), "#!/bin/sh\n[ \"$1\" = -s ] && echo \"a different image than the ROM\" > \"$3\"\necho \"programmed $*\"\n");
             Assert.True(BiosFlasher.FlashBios("silent.rom", out result, out output, out verified, out matched));
             Assert.False(verified);
             Assert.Contains("read-back does not match", result);
