@@ -9,7 +9,6 @@ namespace EvraTro.Tests
     public class FlowTests
     {
         private const string RunOnceKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce";
-        private const string WhitelistKey = @"SYSTEM\CurrentControlSet\Control\SafeBoot\Minimal\EvraTroFlashService";
         private const string Rebooting = "Check complete (all items processed)";
 
         private static void AssertSafeModeArmed()

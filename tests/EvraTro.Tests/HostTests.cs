@@ -9,8 +9,6 @@ namespace EvraTro.Tests
     /// <summary>The checks and host calls the precheck and the flash rest on, on the stand-ins.</summary>
     public class HostTests
     {
-        private const string WhitelistKey = @"SYSTEM\CurrentControlSet\Control\SafeBoot\Minimal\EvraTroFlashService";
-
         [Theory]
         [InlineData(SupportedAdapter, true, true, "AMD Radeon RX 7900 XTX", "R7000")]
         [InlineData(@"|PCI\VEN_1002&DEV_7480&SUBSYS_0E3A1002", true, true, "AMD R7000 (matched by Hardware ID)", "R7000")]

@@ -19,6 +19,7 @@ namespace EvraTro.Tests
     /// </summary>
     internal static class TestEnv
     {
+        public const string WhitelistKey = @"SYSTEM\CurrentControlSet\Control\SafeBoot\Minimal\EvraTroFlashService";
         public const string SupportedAdapter = @"AMD Radeon RX 7900 XTX|PCI\VEN_1002&DEV_744C&SUBSYS_0E3A1002&REV_C8";
         public static readonly string AppDir = AppContext.BaseDirectory;
         public static readonly string Stubs = FindStubs();
