@@ -49,6 +49,7 @@ namespace EvraTro
                         Location = new Point(16, 16),
                         Size = new Size(32, 32)
                     });
+                    Disposed += (sender, e) => iconImage.Dispose();
                 }
 
                 // Height starts at 1 and is set after measuring. Width is fixed: 460 - 64 - 20 =
