@@ -174,13 +174,13 @@ namespace EvraTro
                             // The run-once entry must exist before the PC goes down; otherwise
                             // nothing would prompt after the switch flip. The out message is
                             // logged on success as well as on failure.
-                            if (!RunOnceHelper.TrySetRunOnceCurrentExe(out var setOnceFailMsg))
+                            if (!RunOnceHelper.TrySetRunOnceCurrentExe(out var setOnceMsg))
                             {
-                                AppendDetail("✗ " + setOnceFailMsg);
+                                AppendDetail("✗ " + setOnceMsg);
                                 BumpStep("Check ended (unable to set next-logon prompt)");
                                 return;
                             }
-                            AppendDetail("✓ " + setOnceFailMsg);
+                            AppendDetail("✓ " + setOnceMsg);
                             try
                             {
                                 Process.Start(new ProcessStartInfo
@@ -850,7 +850,7 @@ namespace EvraTro
                         if (SafeModeHelper.RestoreNormalBoot(out var restoreMsg))
                         {
                             AppendDetail($"✓ {restoreMsg}");
-                            var retryAnswer = EnglishMessageBox.Show(
+                            var rebootAnswer = EnglishMessageBox.Show(
                                 "BIOS flash failed!\r\n\r\n" +
                                 "The system will reboot to normal mode.\r\n\r\n" +
                                 "Please check the error log and contact after-sales support.\r\n\r\n" +
@@ -859,7 +859,7 @@ namespace EvraTro
                                 MessageBoxButtons.YesNo,
                                 MessageBoxIcon.Error);
 
-                            if (retryAnswer == DialogResult.Yes)
+                            if (rebootAnswer == DialogResult.Yes)
                             {
                                 BumpStep("Preparing to reboot to normal mode…");
                                 await Task.Delay(1000);
@@ -916,13 +916,13 @@ namespace EvraTro
                         // The program is registered to run once at next logon before the user is
                         // asked anything, so Cancel still leads to the switch prompt after the
                         // next login.
-                        if (!RunOnceHelper.TrySetRunOnceCurrentExe(out var setOnceFailMsg))
+                        if (!RunOnceHelper.TrySetRunOnceCurrentExe(out var setOnceMsg))
                         {
-                            AppendDetail("✗ " + setOnceFailMsg);
+                            AppendDetail("✗ " + setOnceMsg);
                             BumpStep("Check ended (unable to set post-normal-mode prompt)");
                             return;
                         }
-                        AppendDetail("✓ " + setOnceFailMsg);
+                        AppendDetail("✓ " + setOnceMsg);
 
                         BumpStep("Dual BIOS: first flash complete; shut down before flipping the hardware switch");
 
@@ -938,13 +938,13 @@ namespace EvraTro
                         {
                             // Registration is repeated right before shutting down. If it fails,
                             // the shutdown is not started.
-                            if (!RunOnceHelper.TrySetRunOnceCurrentExe(out var setOnceFailMsg2))
+                            if (!RunOnceHelper.TrySetRunOnceCurrentExe(out var setOnceMsg2))
                             {
-                                AppendDetail("✗ " + setOnceFailMsg2);
+                                AppendDetail("✗ " + setOnceMsg2);
                                 BumpStep("Check ended (unable to set next-logon prompt)");
                                 return;
                             }
-                            AppendDetail("✓ " + setOnceFailMsg2);
+                            AppendDetail("✓ " + setOnceMsg2);
                             try
                             {
                                 Process.Start(new ProcessStartInfo
