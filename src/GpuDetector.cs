@@ -181,7 +181,7 @@ internal static class GpuDetector
     /// Attempts to detect the supported AMD GPU via Windows SetupDi APIs.
     /// </summary>
     /// <param name="rules">Supported GPU series list.</param>
-    /// <param name="matchedSeries">True if a series was found across the SetupDi pass.</param>
+    /// <param name="matched">True if a series was found across the SetupDi pass.</param>
     /// <param name="seenAdapters">Adapter names seen during enumeration.</param>
     /// <param name="foundAmd">Whether an AMD vendor adapter was seen (even if not a supported one).</param>
     /// <param name="bestName">The best-matching name to display in message dialogs.</param>
@@ -189,13 +189,13 @@ internal static class GpuDetector
     /// <returns>True if the SetupDi pass ran successfully.</returns>
     private static bool TryDetectViaSetupApi(
         IReadOnlyList<GpuSeriesRule> rules,
-        out bool matchedSeries,
+        out bool matched,
         out List<string> seenAdapters,
         out bool foundAmd,
         out string bestName,
         out string? matchedSeriesName)
     {
-        matchedSeries = false;
+        matched = false;
         matchedSeriesName = null;
         foundAmd = false;
         bestName = string.Empty;
@@ -253,9 +253,9 @@ internal static class GpuDetector
                 // Series matching here is not gated on the AMD check above, unlike the fallback
                 // path. The first matching device wins, but the loop keeps going so that
                 // seenAdapters and foundAmd cover every device.
-                if (!matchedSeries && TryMatchSeries(rules, friendly, hwid, out var mname))
+                if (!matched && TryMatchSeries(rules, friendly, hwid, out var mname))
                 {
-                    matchedSeries = true;
+                    matched = true;
                     matchedSeriesName = mname;
                     // If a series matched only by hardware ID and there is no name, a readable
                     // label is built from the series name.
