@@ -43,7 +43,7 @@ namespace EvraTro
                 Size = new Size(32, 32)
             };
 
-            var migrationWarningLabel = new Label
+            var switchPositionLabel = new Label
             {
                 AutoSize = false,
                 Location = new Point(56, 18),
@@ -67,7 +67,7 @@ namespace EvraTro
             ClientSize = new Size(720, Math.Max(ocButton.Bottom, silentButton.Bottom) + 24);
 
             Controls.Add(warningIcon);
-            Controls.Add(migrationWarningLabel);
+            Controls.Add(switchPositionLabel);
             Controls.Add(ocPictureBox);
             Controls.Add(silentPictureBox);
             Controls.Add(ocButton);
