@@ -82,7 +82,7 @@ namespace EvraTro
         }
 
         /// <summary>Built-in rules when "GPU_SERIES=" lines absent from the file.</summary>
-        public static System.Collections.Generic.IReadOnlyList<GpuSeriesRule> CreatePresetSeries()
+        public static IReadOnlyList<GpuSeriesRule> CreatePresetSeries()
         {
             // Presets go through the same parser as config lines. A malformed preset throws here
             // rather than falling back. A new array is built on every call.
