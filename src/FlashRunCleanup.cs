@@ -62,7 +62,7 @@ namespace EvraTro
             }
         }
 
-        private static void TryDeleteFile(string fileName)
+        public static void TryDeleteFile(string fileName)
         {
             try
             {

@@ -51,7 +51,7 @@ namespace EvraTro
 
         public static void CleanupFlashFailedReport()
         {
-            TryDelete(FlashFailedReportFileName);
+            FlashRunCleanup.TryDeleteFile(FlashFailedReportFileName);
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace EvraTro
             string runOnceMessage;
             if (!RunOnceHelper.TrySetSafeModeFallback(out runOnceMessage))
             {
-                TryDelete(PendingMarkerFileName);
+                FlashRunCleanup.TryDeleteFile(PendingMarkerFileName);
                 message = runOnceMessage;
                 return false;
             }
@@ -95,13 +95,13 @@ namespace EvraTro
         /// <summary>Removes the pending marker and the Safe Mode fallback; the completion marker stays.</summary>
         public static void CleanupMarkers()
         {
-            TryDelete(PendingMarkerFileName);
+            FlashRunCleanup.TryDeleteFile(PendingMarkerFileName);
             RunOnceHelper.TryDeleteSafeModeFallback();
         }
 
         public static void CleanupCompletionMarker()
         {
-            TryDelete(CompletionMarkerFileName);
+            FlashRunCleanup.TryDeleteFile(CompletionMarkerFileName);
         }
 
         /// <summary>
@@ -137,17 +137,6 @@ namespace EvraTro
         private static string PathOf(string fileName)
         {
             return Path.Combine(AppContext.BaseDirectory, fileName);
-        }
-
-        private static void TryDelete(string fileName)
-        {
-            try
-            {
-                File.Delete(PathOf(fileName));
-            }
-            catch
-            {
-            }
         }
     }
 }
